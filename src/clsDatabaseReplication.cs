@@ -1157,10 +1157,10 @@ namespace SPCreateDB
 
                 SQLServer tmpSqlServer = m_sqlRemoteServer;
 
-                // On the global server, including conversion, the merge job is started on the
-                // local server. On a regional server it is started on the remote one.
-                if ((m_cDatabase.ReplicationOption == clsDatabase.replication.SERVER) ||
-                    (m_cDatabase.ReplicationOption == clsDatabase.replication.CONVERT_SERVER))
+                // On the global server the merge job is started through the local connection. On a
+                // regional server, and in the conversion's rebuild, where the region has become the
+                // local server, it is started on the remote one.
+                if (m_cDatabase.ReplicationOption == clsDatabase.replication.SERVER)
                 {
                     tmpSqlServer = SqlServer;
                 }
@@ -2649,7 +2649,7 @@ namespace SPCreateDB
 
                     LogFile logFile = new LogFileClass();
                     logFile.Name = GE_SECUREPERFECTHISTORY + "_log";
-                    logFile.PhysicalName = m_cDatabase.DatabaseLogPath + "\\" + GE_SECUREPERFECTHISTORY + "_log.ldf'";
+                    logFile.PhysicalName = m_cDatabase.DatabaseLogPath + "\\" + GE_SECUREPERFECTHISTORY + "_log.ldf";
                     logFile.Size = 1;
                     logFile.FileGrowthType = SQLDMO_GROWTH_TYPE.SQLDMOGrowth_Percent;
                     logFile.FileGrowth = 10;
@@ -2774,7 +2774,7 @@ namespace SPCreateDB
 
                     LogFile logFile = new LogFileClass();
                     logFile.Name = GE_SECUREPERFECTHISTORY + "_log";
-                    logFile.PhysicalName = m_cDatabase.DatabaseLogPath + "\\" + GE_SECUREPERFECTHISTORY + "_log.ldf'";
+                    logFile.PhysicalName = m_cDatabase.DatabaseLogPath + "\\" + GE_SECUREPERFECTHISTORY + "_log.ldf";
                     logFile.Size = 3;
                     logFile.FileGrowthType = SQLDMO_GROWTH_TYPE.SQLDMOGrowth_Percent;
                     logFile.FileGrowth = 10;
@@ -3325,6 +3325,7 @@ namespace SPCreateDB
                             m_cUtility.WriteFile("Changed 'application' password for region: " + inst);
 
                             StartMergeAgent();
+                            SetHistoryPublicationName();
                             StartHistoryMergeAgent();
                             ArchiveHistory();
                             DatabaseSwitch();

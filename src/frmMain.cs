@@ -1,0 +1,118 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace SPCreateDB
+{
+    /// <summary>
+    /// Runs one replication job and shows its steps; the job's completion or error event ends the program.
+    /// </summary>
+    public class frmMain : Form
+    {
+        private Label m_lblProcessing;
+        private ProgressBar m_pbDatabase;
+        private clsDatabaseReplication m_cReplication = new clsDatabaseReplication();
+        private clsUtility m_cUtility;
+        private string m_strJob;
+        private bool m_bRunning = false;
+
+        public frmMain(string strJob, clsDatabase cDatabase, clsUtility cUtility, string strRegionName, string[] strDatabase)
+        {
+            m_strJob = strJob;
+            m_cUtility = cUtility;
+            Text = "SPCreateDB - " + strJob;
+            ClientSize = new Size(420, 90);
+            m_lblProcessing = new Label();
+            m_lblProcessing.SetBounds(12, 12, 396, 30);
+            m_pbDatabase = new ProgressBar();
+            m_pbDatabase.SetBounds(12, 50, 396, 23);
+            Controls.Add(m_lblProcessing);
+            Controls.Add(m_pbDatabase);
+
+            m_cReplication.Initialize(cDatabase, cUtility, m_pbDatabase, m_lblProcessing, strDatabase);
+            m_cReplication.RegionName = strRegionName;
+            m_cReplication.MessageAlert += new UserMessageEvent(OnMessageAlert);
+            m_cReplication.GlobalMessageAlert += new UserMessageEvent(OnGlobalMessageAlert);
+            m_cReplication.SynchronizeAlert += new UserMessageEvent(OnSynchronizeAlert);
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            m_bRunning = true;
+            switch (m_strJob)
+            {
+                case "global":
+                    m_cReplication.ConnectWithDMO();
+                    m_cReplication.CreateGlobalServer();
+                    break;
+                case "regional":
+                    m_cReplication.ConnectWithDMO();
+                    m_cReplication.CreateRegionalServer();
+                    break;
+                case "default":
+                    m_cReplication.CreateDefaultServer();
+                    break;
+                case "recreate":
+                    m_cReplication.ConnectWithDMO();
+                    m_cReplication.RecreateGlobalServer();
+                    break;
+                case "synchronize":
+                    m_cReplication.ConnectWithDMO();
+                    m_cReplication.SynchronizeGlobalRegions();
+                    break;
+                case "distributor":
+                    EndJob(0, "IsDistributor: " + m_cReplication.IsDistributor(null));
+                    break;
+                default:
+                    EndJob(1, "Unknown job '" + m_strJob + "'. Use global, regional, default, recreate, synchronize or distributor.");
+                    break;
+            }
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (m_bRunning)
+            {
+                m_lblProcessing.Text = "Cancelling...";
+                m_cReplication.TerminateAllThreads();
+                EndJob(1, "Cancelled: the window was closed while the job ran.");
+            }
+            base.OnFormClosing(e);
+        }
+
+        private void OnMessageAlert(object sender, clsMessageEventArgs args)
+        {
+            if (args.ErrorStatus)
+            {
+                EndJob(1, "Error: " + args.ErrorMessage);
+            }
+            else
+            {
+                EndJob(0, "Completed: " + m_strJob);
+            }
+        }
+
+        private void OnGlobalMessageAlert(object sender, clsMessageEventArgs args)
+        {
+            m_cUtility.WriteFile("Global server recreated.");
+        }
+
+        private void OnSynchronizeAlert(object sender, clsMessageEventArgs args)
+        {
+            EndJob(0, "Completed: " + m_strJob);
+        }
+
+        /// <summary>
+        /// The events arrive on worker threads, and an error may be followed by more work on them, so the
+        /// process ends here rather than through the message loop.
+        /// </summary>
+        private void EndJob(int nExitCode, string strResult)
+        {
+            m_bRunning = false;
+            m_cUtility.WriteFile(strResult);
+            Console.WriteLine(strResult);
+            Environment.Exit(nExitCode);
+        }
+    }
+}
