@@ -108,7 +108,7 @@ namespace SPCreateDB
                 {
                     m_cUtility.WriteFile("StartSnapShotAgent(): Unable to connect to local server.");
                 }
-                AlterSnapShotJobSchedule(m_cDatabase.InstanceName + "-" + VerifyPublicationDatabase(SECUREPERFECT, m_sqlServer) + "-" + PUBLICATION_NAME);
+                AlterSnapShotJobSchedule(m_cDatabase.InstanceName + "-" + VerifyDatabase(SECUREPERFECT, m_sqlServer) + "-" + PUBLICATION_NAME);
 
                 m_cDatabase.Database = SECUREPERFECT;
                 string jobId = GetJobIdForPublication(PUBLICATION_NAME, m_cDatabase.ConnectString);
@@ -144,15 +144,7 @@ namespace SPCreateDB
             }
             catch (System.Exception e)
             {
-                if (!m_bTerminateThreads)
-                {
-                    m_cUtility.PrintApplicationError("Error: " + e.Message, MessageBoxButtons.OK);
-                    SendErrorMessage("Unable to Start SnapShot Agent.");
-                }
-                else
-                {
-                    m_bThreadEnded = true;
-                }
+                ReportAgentError(e, "Unable to Start SnapShot Agent.", true);
             }
         }
         #endregion
@@ -167,15 +159,7 @@ namespace SPCreateDB
             }
             catch (System.Exception e)
             {
-                if (!m_bTerminateThreads)
-                {
-                    m_cUtility.PrintApplicationError("Error: " + e.Message, MessageBoxButtons.OK);
-                    SendErrorMessage("Unable to Start SnapShot Agent.");
-                }
-                else
-                {
-                    m_bThreadEnded = true;
-                }
+                ReportAgentError(e, "Unable to Start SnapShot Agent.", true);
             }
         }
 
@@ -193,15 +177,7 @@ namespace SPCreateDB
             }
             catch (System.Exception e)
             {
-                if (!m_bTerminateThreads)
-                {
-                    m_cUtility.PrintApplicationError("Error: " + e.Message, MessageBoxButtons.OK);
-                    SendErrorMessage("Unable to Start Merge Agent.");
-                }
-                else
-                {
-                    m_bThreadEnded = true;
-                }
+                ReportAgentError(e, "Unable to Start Merge Agent.", true);
             }
         }
 
@@ -224,22 +200,7 @@ namespace SPCreateDB
             }
             catch (System.Exception e)
             {
-                if (!m_bTerminateThreads)
-                {
-                    if (m_bAlert)
-                    {
-                        m_cUtility.PrintApplicationError("Error: " + e.Message, MessageBoxButtons.OK);
-                        SendErrorMessage("Unable to Start SnapShot Agent.");
-                    }
-                    else
-                    {
-                        m_cUtility.WriteFile("Error: StartHistorySnapShotAgent()" + e.Message);
-                    }
-                }
-                else
-                {
-                    m_bThreadEnded = true;
-                }
+                ReportAgentError(e, "Unable to Start SnapShot Agent.", m_bAlert);
             }
         }
 
@@ -259,22 +220,28 @@ namespace SPCreateDB
             }
             catch (System.Exception e)
             {
-                if (!m_bTerminateThreads)
-                {
-                    if (m_bAlert)
-                    {
-                        m_cUtility.PrintApplicationError("Error: " + e.Message, MessageBoxButtons.OK);
-                        SendErrorMessage("Unable to Start Merge Agent.");
-                    }
-                    else
-                    {
-                        m_cUtility.WriteFile("Error: StartHistoryMergeAgent() " + e.Message);
-                    }
-                }
-                else
-                {
-                    m_bThreadEnded = true;
-                }
+                ReportAgentError(e, "Unable to Start Merge Agent.", m_bAlert);
+            }
+        }
+
+        /// <summary>
+        /// As in the agents' SQL Server 2005 methods: a cancelled run only ends the thread, and a run that must
+        /// not advance the sequence (bAlert false) is only logged.
+        /// </summary>
+        private void ReportAgentError(System.Exception e, string strMessage, bool bAlert)
+        {
+            if (m_bTerminateThreads)
+            {
+                m_bThreadEnded = true;
+            }
+            else if (bAlert)
+            {
+                m_cUtility.PrintApplicationError("Error: " + e.Message, MessageBoxButtons.OK);
+                SendErrorMessage(strMessage);
+            }
+            else
+            {
+                m_cUtility.WriteFile("Error: " + strMessage + " " + e.Message);
             }
         }
 

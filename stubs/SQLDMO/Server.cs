@@ -36,10 +36,7 @@ public class SQLServer
 {
     internal Session s;
 
-    public void Connect(string name, string login, string password)
-    {
-        s = new Session(name, login, password, false, "master");
-    }
+    public void Connect(string name, string login, string password) => s = new Session(name, login, password, false, "master");
 
     public void DisConnect()
     {
@@ -52,10 +49,7 @@ public class SQLServer
     public Replication Replication => new(s);
     public JobServer JobServer => new(s);
 
-    public void ExecuteImmediate(string command, SQLDMO_EXEC_TYPE type, int length)
-    {
-        s.Execute(command, null);
-    }
+    public void ExecuteImmediate(string command, SQLDMO_EXEC_TYPE type, int length) => s.Execute(command, null);
 
     public void ExecuteWithResultsAndMessages(string command, SQLDMO_EXEC_TYPE type, out string messages)
     {

@@ -1,5 +1,5 @@
 // Stand-in plumbing for SQL-DMO and the replication agent controls: a logged-in connection to the stand-in
-// server and views on its state tree, reached with the sp_stub_state RPC (see spec: state tree, sp_stub_state).
+// server and views on its state tree, reached with the stand-in server's sp_stub_state RPC (stubs/sqlserver/server.py).
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -169,27 +169,16 @@ internal sealed class Node
         return ss;
     }
 
-    internal Session Session
-    {
-        get
-        {
-            Session ss = Resolve(new List<object>(), out JToken root);
-            if (ss == null)
-            {
-                throw new InvalidOperationException(Detached);
-            }
-            return ss;
-        }
-    }
+    internal Session Session => Resolve(new List<object>(), out _) ?? throw new InvalidOperationException(Detached);
 
-    internal bool Attached => Resolve(new List<object>(), out JToken root) != null;
+    internal bool Attached => Resolve(new List<object>(), out _) != null;
 
     internal List<object> Path
     {
         get
         {
             var p = new List<object>();
-            Resolve(p, out JToken root);
+            Resolve(p, out _);
             return p;
         }
     }
@@ -276,7 +265,7 @@ internal sealed class Node
     internal int Count => ((JArray)Get()).Count;
 }
 
-// The shared agent run of the snapshot and merge controls (spec: "Running an agent").
+// The snapshot and merge controls' run: the same status the server's agent jobs leave.
 internal static class Agent
 {
     // The node at path, or a clear error when it is missing.

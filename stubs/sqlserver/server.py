@@ -2,8 +2,9 @@
 # Stand-in for the SQL Server instances (engine, SQL Server Agent, replication, SQL Browser) that the program's
 # jobs and tests talk to. One process serves every instance of the seed on its loopback address: TDS 7.4 on
 # TCP Address:Port, SQL Browser (SSRP) on UDP Address:1434. It answers the T-SQL shapes the program sends, the
-# system procedures it calls and the state RPC sp_stub_state (see the shared spec), and rewrites the whole state
-# as indented JSON after every change. Written from the protocol documents and the callers only.
+# system procedures it calls and the state RPC sp_stub_state (get, keys, set, remove or instance on a JSON path;
+# SQLDMO's stand-in works through it), and rewrites the whole state as indented JSON after every change.
+# Written from the protocol documents and the callers only.
 import argparse, datetime, json, os, re, signal, socket, struct, sys, threading, uuid
 
 LOCK = threading.RLock()
@@ -1178,7 +1179,7 @@ class Handled(Exception):
 
 
 def run_job(inst, job):
-    """Runs a job at once (see the spec: running an agent)."""
+    """Runs a job at once: its publication's snapshot or its subscription's merge ends SUCCEEDED (2)."""
     ok = True
     kind = (job.get('Kind') or '').lower()
     if kind in ('snapshot', 'merge'):
@@ -1244,6 +1245,63 @@ SYSPROCS = {
 }
 
 
+# ---------------------------------------------------------------- seed
+# seed.json holds the databases every instance has once ("Databases"; columns 'Name type[(length)] [identity]
+# [primary key] [not null] [constraint DF_x default (v)]', rows as lists in column order, "$RegionId" standing for
+# the instance's RegionId), then per instance its address, logins and the rows that differ ("Rows": {"Db.Table": rows}).
+SEED_TYPES = {'int': (4, 10, 0), 'datetime': (8, 23, 3), 'nvarchar': (0, 0, 0)}
+SEED_COLUMN = r'(\w+) (\w+)(?:\((\d+)\))?( identity)?( primary key)?( not null)?(?: constraint (\w+) default (.+))?'
+SEED_FK = r'foreign key \((.+)\) references (\w+) \((.+)\)'
+
+
+def seed_table(name, t, rows, region):
+    cols, pk = {}, []
+    for spec in t['Columns']:
+        cname, dtype, length, ident, prim, notnull, dfname, dftext = re.fullmatch(SEED_COLUMN, spec).groups()
+        size, prec, scale = SEED_TYPES[dtype]
+        cols[cname] = {'Name': cname, 'Datatype': dtype, 'Length': int(length or size), 'NumericPrecision': prec,
+                       'NumericScale': scale, 'Identity': bool(ident), 'IdentitySeed': int(bool(ident)),
+                       'IdentityIncrement': int(bool(ident)), 'AllowNulls': not (ident or prim or notnull),
+                       'IsRowGuidCol': False, 'DRIDefault': {'Name': dfname, 'Text': dftext}}
+        pk += [cname] if prim else []
+    keys = {'PK_' + name: {'Name': 'PK_' + name, 'Type': 1, 'Clustered': True, 'KeyColumns': pk,
+                           'ReferencedTable': None, 'ReferencedColumns': []}} if pk else {}
+    for kname, spec in t.get('Keys', {}).items():
+        kcols, ref, refcols = re.fullmatch(SEED_FK, spec).groups()
+        keys[kname] = {'Name': kname, 'Type': 3, 'Clustered': False, 'KeyColumns': kcols.split(', '),
+                       'ReferencedTable': ref, 'ReferencedColumns': refcols.split(', ')}
+    return {'Name': name, 'Owner': 'dbo', 'Columns': cols, 'Keys': keys,
+            'Indexes': {n: {'Name': n, 'IndexedColumns': list(c)} for n, c in t.get('Indexes', {}).items()},
+            'Triggers': {}, 'Rows': [dict(zip(cols, (region if v == '$RegionId' else v for v in r))) for r in rows]}
+
+
+def expand_seed(seed):
+    """The full state tree from the compact seed."""
+    folder, instances = seed['DataFolder'] + '\\', {}
+    for iname, i in seed['Instances'].items():
+        dbs = {}
+        for db, d in seed['Databases'].items():
+            dbs[db] = {'Name': db, 'CompatibilityLevel': d['CompatibilityLevel'], 'EnableMergePublishing': False,
+                       'DBFiles': [{'Name': db, 'PhysicalName': folder + db + '.mdf', 'Size': 3, 'FileGrowthType': 1,
+                                    'FileGrowth': 10, 'PrimaryFile': True}],
+                       'LogFiles': [{'Name': db + '_log', 'PhysicalName': folder + db + '_log.ldf', 'Size': 1,
+                                     'FileGrowthType': 1, 'FileGrowth': 10}],
+                       'Users': {u: {'Name': u, 'Login': u, 'Roles': list(r)} for u, r in d.get('Users', {}).items()},
+                       'Procedures': {p: {'Name': p, 'Text': text, 'ExecCount': 0}
+                                      for p, text in d.get('Procedures', {}).items()},
+                       'Tables': {tn: seed_table(tn, t, i.get('Rows', {}).get(db + '.' + tn, t.get('Rows', [])),
+                                                 i.get('RegionId')) for tn, t in d.get('Tables', {}).items()},
+                       'MergePublications': {}}
+        instances[iname] = {'Name': iname, 'Address': i['Address'], 'Port': i['Port'],
+                            'Logins': {n: {'Password': pw} for n, pw in i['Logins'].items()},
+                            'AgentRunning': i['AgentRunning'], 'Databases': dbs, 'Jobs': {},
+                            'Replication': {'Distributor': {'DistributorInstalled': False, 'DistributionServer': None,
+                                                            'DistributorPassword': None, 'DistributionDatabases': {},
+                                                            'DistributionPublishers': {}},
+                                            'RegisteredSubscribers': {}, 'AgentProfiles': {}}}
+    return {'Instances': instances}
+
+
 # ---------------------------------------------------------------- network
 def serve_conn(sock, inst_key):
     try:
@@ -1284,7 +1342,7 @@ def main():
     ap.add_argument('--state', required=True)
     a = ap.parse_args()
     with open(a.seed, encoding='utf-8') as f:
-        STATE = json.load(f)
+        STATE = expand_seed(json.load(f))
     STATE_PATH = os.path.abspath(a.state)
     with LOCK:
         save()

@@ -20,7 +20,7 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings));
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings);
                 Assert.Contains("Completed", env.Output);
 
                 JToken server = env.Instance(GLOBAL);
@@ -65,7 +65,7 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings, "SQLServer05=true"));
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings, "SQLServer05=true");
 
                 JToken server = env.Instance(GLOBAL);
                 JToken publication = server["Databases"]["SecurePerfect"]["MergePublications"]["SPPublication"];
@@ -84,10 +84,10 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                Assert.Equal(0, env.Run("distributor", clsTestEnvironment.GlobalSettings));
+                env.Succeeds("distributor", clsTestEnvironment.GlobalSettings);
                 Assert.Contains("IsDistributor: False", env.Output);
-                Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings));
-                Assert.Equal(0, env.Run("distributor", clsTestEnvironment.GlobalSettings));
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings);
+                env.Succeeds("distributor", clsTestEnvironment.GlobalSettings);
                 Assert.Contains("IsDistributor: True", env.Output);
             }
         }
@@ -146,8 +146,8 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings));
-                Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings));
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings);
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings);
 
                 string strLog = File.ReadAllText(env.LogFile);
                 Assert.Contains("Successfully Removed SecurePerfectDistributor distribution database", strLog);

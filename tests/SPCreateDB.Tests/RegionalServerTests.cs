@@ -20,8 +20,8 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings));
-                Assert.Equal(0, env.Run("regional", clsTestEnvironment.RegionOneSettings));
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings);
+                env.Succeeds("regional", clsTestEnvironment.RegionOneSettings);
                 Assert.Contains("Completed", env.Output);
 
                 JToken global = env.Instance(GLOBAL);
@@ -61,9 +61,9 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings, "SQLServer05=true"));
-                Assert.Equal(0, env.Run("regional", clsTestEnvironment.RegionOneSettings, "SQLServer05=true"));
-                Assert.Equal(0, env.Run("regional", clsTestEnvironment.RegionTwoSettings, "SQLServer05=true"));
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings, "SQLServer05=true");
+                env.Succeeds("regional", clsTestEnvironment.RegionOneSettings, "SQLServer05=true");
+                env.Succeeds("regional", clsTestEnvironment.RegionTwoSettings, "SQLServer05=true");
 
                 JToken global = env.Instance(GLOBAL);
                 JToken database = global["Databases"]["SecurePerfect"];
@@ -96,7 +96,7 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                Assert.Equal(0, env.Run("default", new[] { "InstanceName=" + REGION_TWO, "ReplicationOption=SERVER", "RegionID=3" }));
+                env.Succeeds("default", new[] { "InstanceName=" + REGION_TWO, "ReplicationOption=SERVER", "RegionID=3" });
 
                 Assert.Equal("(3)", (string)env.Table(REGION_TWO, "SecurePerfect", "Department")["Columns"]["RegionId"]["DRIDefault"]["Text"]);
                 Assert.Equal("(3)", (string)env.Table(REGION_TWO, "SecurePerfectHistory", "AccessHistory")["Columns"]["RegionId"]["DRIDefault"]["Text"]);

@@ -20,9 +20,9 @@ namespace SPCreateDB.Tests
 
         private static void SetUpGlobalAndRegions(clsTestEnvironment env, string strSqlServer05)
         {
-            Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings, strSqlServer05));
-            Assert.Equal(0, env.Run("regional", clsTestEnvironment.RegionOneSettings, strSqlServer05));
-            Assert.Equal(0, env.Run("regional", clsTestEnvironment.RegionTwoSettings, strSqlServer05));
+            env.Succeeds("global", clsTestEnvironment.GlobalSettings, strSqlServer05);
+            env.Succeeds("regional", clsTestEnvironment.RegionOneSettings, strSqlServer05);
+            env.Succeeds("regional", clsTestEnvironment.RegionTwoSettings, strSqlServer05);
         }
 
         private static string Password(clsTestEnvironment env, string strInstance)
@@ -61,7 +61,7 @@ namespace SPCreateDB.Tests
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
                 SetUpGlobalAndRegions(env, "SQLServer05=false");
-                Assert.Equal(0, env.Run("synchronize", clsTestEnvironment.GlobalSettings));
+                env.Succeeds("synchronize", clsTestEnvironment.GlobalSettings);
 
                 foreach (string strRegion in new[] { REGION_ONE, REGION_TWO })
                 {
@@ -69,7 +69,7 @@ namespace SPCreateDB.Tests
                     Assert.Equal(1, (int)env.Instance(strRegion)["Databases"]["SecurePerfectHistory"]["Procedures"]["usp_BackupData"]["ExecCount"]);
                 }
                 string strLog = File.ReadAllText(env.LogFile);
-                Assert.DoesNotContain("StartHistoryMergeAgent", strLog);
+                Assert.DoesNotContain("Unable to Start Merge Agent", strLog);
                 AssertReplicationRemoved(env);
             }
         }
@@ -79,8 +79,8 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                Assert.Equal(0, env.Run("global", clsTestEnvironment.GlobalSettings));
-                Assert.Equal(0, env.Run("regional", clsTestEnvironment.RegionOneSettings));
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings);
+                env.Succeeds("regional", clsTestEnvironment.RegionOneSettings);
                 env.SetRegionConnect(3, "Disconnected");
                 // Region 4 has no server and no key, so its password cannot be changed.
                 env.SetRegionConnect(4, "Connected");
@@ -100,8 +100,8 @@ namespace SPCreateDB.Tests
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
                 SetUpGlobalAndRegions(env, "SQLServer05=false");
-                Assert.Equal(0, env.Run("synchronize", clsTestEnvironment.GlobalSettings));
-                Assert.Equal(0, env.Run("recreate", ConvertSettings));
+                env.Succeeds("synchronize", clsTestEnvironment.GlobalSettings);
+                env.Succeeds("recreate", ConvertSettings);
 
                 AssertRegionRebuilt(env, REGION_ONE, "NorthEastKey2", 2);
                 AssertRegionRebuilt(env, REGION_TWO, "SouthKey3", 3);
@@ -119,12 +119,12 @@ namespace SPCreateDB.Tests
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
                 SetUpGlobalAndRegions(env, "SQLServer05=true");
-                Assert.Equal(0, env.Run("synchronize", clsTestEnvironment.GlobalSettings, "SQLServer05=true"));
+                env.Succeeds("synchronize", clsTestEnvironment.GlobalSettings, "SQLServer05=true");
                 Assert.Equal(CONVERSION_PASSWORD, Password(env, REGION_TWO));
                 Assert.Equal(1, (int)env.Instance(REGION_ONE)["Databases"]["SecurePerfectHistory"]["Procedures"]["usp_BackupData"]["ExecCount"]);
                 AssertReplicationRemoved(env);
 
-                Assert.Equal(0, env.Run("recreate", ConvertSettings, "SQLServer05=true"));
+                env.Succeeds("recreate", ConvertSettings, "SQLServer05=true");
                 AssertRegionRebuilt(env, REGION_ONE, "NorthEastKey2", 2);
                 AssertRegionRebuilt(env, REGION_TWO, "SouthKey3", 3);
             }

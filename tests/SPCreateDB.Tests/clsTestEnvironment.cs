@@ -103,6 +103,15 @@ namespace SPCreateDB.Tests
             return Wait(Start(strJob, strSettings, strMore));
         }
 
+        /// <summary>
+        /// Runs the job and fails with what it printed and logged unless it completed.
+        /// </summary>
+        public void Succeeds(string strJob, string[] strSettings, params string[] strMore)
+        {
+            int nExitCode = Run(strJob, strSettings, strMore);
+            Assert.True(nExitCode == 0, strJob + " ended with " + nExitCode + ": " + Output + (File.Exists(LogFile) ? File.ReadAllText(LogFile) : ""));
+        }
+
         public string Output { get; private set; }
 
         public JObject State
