@@ -15,6 +15,17 @@ namespace SPCreateDB.Tests
             Assert.Equal("(" + nRegionId + ")", (string)table["Columns"]["RegionId"]["DRIDefault"]["Text"]);
         }
 
+        /// <summary>
+        /// Points Main Path at a folder of the test's own that holds only the history articles file.
+        /// </summary>
+        private static void UseDataWithoutArticles(clsTestEnvironment env)
+        {
+            string strData = env.MainPath;
+            env.MainPath = Path.Combine(env.Folder, "Data");
+            Directory.CreateDirectory(env.MainPath);
+            File.Copy(Path.Combine(strData, "sphistoryarticles.xml"), Path.Combine(env.MainPath, "sphistoryarticles.xml"));
+        }
+
         [Fact]
         public void GlobalSetupBuildsHistoryDistributorPublicationAndDefaults()
         {
@@ -111,10 +122,7 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                string strData = env.MainPath;
-                env.MainPath = Path.Combine(env.Folder, "Data");
-                Directory.CreateDirectory(env.MainPath);
-                File.Copy(Path.Combine(strData, "sphistoryarticles.xml"), Path.Combine(env.MainPath, "sphistoryarticles.xml"));
+                UseDataWithoutArticles(env);
 
                 Assert.Equal(1, env.Run("global", clsTestEnvironment.GlobalSettings));
                 Assert.Contains("Could not find file: sparticles.xml", env.Output);
@@ -127,10 +135,7 @@ namespace SPCreateDB.Tests
         {
             using (clsTestEnvironment env = new clsTestEnvironment())
             {
-                string strData = env.MainPath;
-                env.MainPath = Path.Combine(env.Folder, "Data");
-                Directory.CreateDirectory(env.MainPath);
-                File.Copy(Path.Combine(strData, "sphistoryarticles.xml"), Path.Combine(env.MainPath, "sphistoryarticles.xml"));
+                UseDataWithoutArticles(env);
                 File.WriteAllText(Path.Combine(env.MainPath, "sparticles.xml"), "<articles><article><index>0</index><name>Region</name></article>"
                     + "<article><index>0</index><name>NoSuchTable</name></article><article><index>0</index><name>Badge</name></article></articles>");
 
