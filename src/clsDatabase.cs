@@ -10,8 +10,7 @@ namespace SPCreateDB
     {
         public enum replication
         {
-            NONE = 0,
-            SERVER,
+            SERVER = 0,
             CLIENT,
             CONVERT_SERVER
         }
@@ -27,7 +26,7 @@ namespace SPCreateDB
         private string m_strDatabaseLogPath = "";
         private string m_strVersions = "";
         private int m_nRegionID = 0;
-        private replication m_eReplicationOption = replication.NONE;
+        private replication m_eReplicationOption = replication.SERVER;
         public bool bSQLServer05 = false;
 
         #region Properties

@@ -14,11 +14,6 @@ namespace SPCreateDB
             m_strLogFile = strLogFile;
         }
 
-        public string LogFile
-        {
-            get { return m_strLogFile; }
-        }
-
         public void WriteFile(string strText)
         {
             // The replication steps write from several worker threads.
