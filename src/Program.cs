@@ -38,12 +38,6 @@ namespace SPCreateDB
             cDatabase.DatabaseLogPath = settings["DatabaseLogPath"];
 
             clsUtility cUtility = new clsUtility(settings["LogFile"]);
-            // The replication workers update the progress bar from their own threads; under Mono such an
-            // update can break a repaint, which is logged instead of ending the program.
-            Application.ThreadException += delegate(object sender, System.Threading.ThreadExceptionEventArgs e)
-            {
-                cUtility.WriteFile("Error: " + e.Exception.Message);
-            };
             Application.Run(new frmMain(args.Length > 0 ? args[0].ToLower() : "", cDatabase, cUtility,
                 settings["RegionName"], settings["Databases"].Split(',')));
         }

@@ -11,6 +11,9 @@ namespace SPCreateDB
     {
         private Label m_lblProcessing;
         private ProgressBar m_pbDatabase;
+        private Label m_lblWorker = new Label();
+        private ProgressBar m_pbWorker = new ProgressBar();
+        private Timer m_tmrProgress = new Timer();
         private clsDatabaseReplication m_cReplication = new clsDatabaseReplication();
         private clsUtility m_cUtility;
         private string m_strJob;
@@ -29,7 +32,11 @@ namespace SPCreateDB
             Controls.Add(m_lblProcessing);
             Controls.Add(m_pbDatabase);
 
-            m_cReplication.Initialize(cDatabase, cUtility, m_pbDatabase, m_lblProcessing, strDatabase);
+            // The workers set these never-shown controls, which only store the values; under Mono a worker's
+            // call on a shown control races the window's repaint, so the window's own timer copies them.
+            m_cReplication.Initialize(cDatabase, cUtility, m_pbWorker, m_lblWorker, strDatabase);
+            m_tmrProgress.Interval = 100;
+            m_tmrProgress.Tick += new EventHandler(OnProgressTick);
             m_cReplication.RegionName = strRegionName;
             m_cReplication.MessageAlert += new UserMessageEvent(OnMessageAlert);
             m_cReplication.GlobalMessageAlert += new UserMessageEvent(OnGlobalMessageAlert);
@@ -40,6 +47,7 @@ namespace SPCreateDB
         {
             base.OnShown(e);
             m_bRunning = true;
+            m_tmrProgress.Start();
             switch (m_strJob)
             {
                 case "global":
@@ -79,6 +87,19 @@ namespace SPCreateDB
                 EndJob(1, "Cancelled: the window was closed while the job ran.");
             }
             base.OnFormClosing(e);
+        }
+
+        private void OnProgressTick(object sender, EventArgs e)
+        {
+            int nMinimum = m_pbWorker.Minimum;
+            int nMaximum = m_pbWorker.Maximum;
+            m_pbDatabase.Minimum = nMinimum;
+            m_pbDatabase.Maximum = nMaximum;
+            // A worker may change the range between these reads.
+            m_pbDatabase.Value = Math.Max(nMinimum, Math.Min(nMaximum, m_pbWorker.Value));
+            m_pbDatabase.Visible = m_pbWorker.Visible;
+            m_lblProcessing.Text = m_lblWorker.Text;
+            m_lblProcessing.Visible = m_lblWorker.Visible;
         }
 
         private void OnMessageAlert(object sender, clsMessageEventArgs args)
