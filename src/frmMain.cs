@@ -82,6 +82,7 @@ namespace SPCreateDB
         {
             if (m_bRunning)
             {
+                m_tmrProgress.Stop();
                 m_lblProcessing.Text = "Cancelling...";
                 m_cReplication.TerminateAllThreads();
                 EndJob(1, "Cancelled: the window was closed while the job ran.");
