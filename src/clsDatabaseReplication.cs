@@ -277,12 +277,16 @@ namespace SPCreateDB
                 Distributor distributor = m_sqlServer.Replication.Distributor;
 
                 // The SQL Server Agent is stopped during the uninstall and started again
-                // afterwards, even if it was stopped before.
+                // afterwards, even if it was stopped before or the uninstall fails.
                 StartStopSQLAGENT("stop");
-
-                distributor.Uninstall();
-
-                StartStopSQLAGENT("start");
+                try
+                {
+                    distributor.Uninstall();
+                }
+                finally
+                {
+                    StartStopSQLAGENT("start");
+                }
             }
             catch (System.Exception e)
             {
@@ -1255,6 +1259,7 @@ namespace SPCreateDB
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    return;
                 }
                 finally
                 {
@@ -1264,7 +1269,7 @@ namespace SPCreateDB
 
                 cn = new SqlConnection(this.m_cDatabase.ConnectString);
                 // Copies the Alias and ManualAlias counters from the remote SecurePerfect database
-                // to the local one. If the read fails, the starting zeros are written.
+                // to the local one. If the read fails, the local counters are kept.
                 cmd = new SqlCommand("UPDATE SecurePerfect..ParameterTable SET Alias = " + serialnumber + ", ManualAlias = " + manualserialnumber, cn);
                 cmd.CommandTimeout = 30;
                 cn.Open();
@@ -1455,7 +1460,10 @@ namespace SPCreateDB
                     }
                     finally
                     {
-                        cn.ChangeDatabase("master");
+                        if (cn.State == ConnectionState.Open)
+                        {
+                            cn.ChangeDatabase("master");
+                        }
                         cn.Close();
                     }
 
@@ -1510,10 +1518,10 @@ namespace SPCreateDB
                 param.Value = 1;
 
                 cn.Open();
-                cmd.ExecuteReader();
+                cmd.ExecuteNonQuery();
 
-                // The output parameter is read while the reader is still open. Closing and
-                // reopening the connection frees it for the sp_change_agent_parameter calls.
+                // The output parameter is filled only once the call has completed, which
+                // ExecuteNonQuery waits for; a reader left open would leave it empty.
                 int nProfileId = Convert.ToInt32(cmd.Parameters["@profile_id"].Value);
 
                 cn.Close();
@@ -2086,6 +2094,7 @@ namespace SPCreateDB
         public bool IsDistributor(SQLServer sqlServer)
         {
             bool bResponse = false;
+            bool bDisconnect = (sqlServer == null);
             try
             {
                 if (sqlServer == null)
@@ -2123,6 +2132,11 @@ namespace SPCreateDB
                 else
                 {
                     m_cUtility.WriteFile("ERROR: Distribution database does not exist on Global Database server.");
+                }
+                // Only a server connected here is disconnected; the caller's stays connected.
+                if (bDisconnect)
+                {
+                    sqlServer.DisConnect();
                 }
             }
             catch (System.Exception e)
@@ -2437,8 +2451,11 @@ namespace SPCreateDB
                     SQLDMO_EXEC_TYPE.SQLDMOExec_Default, out strStartMsg);
 
                 // The default region values are reapplied once the history merge job has been
-                // started.
+                // started. SetDefaultRegion must not raise the alert that this method raises below.
+                bool bAlert = m_bAlert;
+                m_bAlert = false;
                 SetDefaultRegion();
+                m_bAlert = bAlert;
 
                 if (m_bAlert)
                 {
@@ -3497,7 +3514,7 @@ namespace SPCreateDB
 
         private enumAgentStatusCodes SnapshotAgentStatusHandler(string strInstanceName, string strConnectString, string strPublicationName, string strPublicationDatabase)
         {
-            enumAgentStatusCodes eStatus = enumAgentStatusCodes.IN_PROGRESS;
+            enumAgentStatusCodes eStatus = enumAgentStatusCodes.NONE;
             DataSet dsSnapShot = new DataSet();
             DataTable dtSnapShot = dsSnapShot.Tables.Add("SnapShotAgentStatus");
             dtSnapShot.Columns.Add("publisher_db", typeof(string));
@@ -3571,8 +3588,6 @@ namespace SPCreateDB
                     cn.Close();
                     m_pbDatabase.Refresh();
                     m_pbDatabase.PerformStep();
-
-                    System.Threading.Thread.Sleep(10000);
                 }
                 catch (SqlException e)
                 {
@@ -3585,6 +3600,7 @@ namespace SPCreateDB
                 finally
                 {
                     cn.Close();
+                    System.Threading.Thread.Sleep(10000);
                 }
 
             } while (eStatus == enumAgentStatusCodes.IN_PROGRESS || eStatus == enumAgentStatusCodes.STARTED);
@@ -3764,8 +3780,6 @@ namespace SPCreateDB
                     cn.Close();
                     m_pbDatabase.Refresh();
                     m_pbDatabase.PerformStep();
-
-                    System.Threading.Thread.Sleep(1000);
                 }
                 catch (SqlException e)
                 {
@@ -3778,6 +3792,7 @@ namespace SPCreateDB
                 finally
                 {
                     cn.Close();
+                    System.Threading.Thread.Sleep(1000);
                 }
 
             } while (eStatus == enumAgentStatusCodes.IN_PROGRESS || eStatus == enumAgentStatusCodes.STARTED);

@@ -211,7 +211,11 @@ namespace SPCreateDB
                 RunMergeAgent(GE_SECUREPERFECTHISTORY, PUBLICATION_NAME_HISTORY, SECUREPERFECTHISTORY);
 
                 // The default region values are reapplied once the history merge has run.
+                // SetDefaultRegion must not raise the alert that this method raises below.
+                bool bAlert = m_bAlert;
+                m_bAlert = false;
                 SetDefaultRegion();
+                m_bAlert = bAlert;
 
                 if (m_bAlert)
                 {

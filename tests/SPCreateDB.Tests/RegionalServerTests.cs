@@ -1,3 +1,5 @@
+using System;
+using System.Data.SqlClient;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -53,6 +55,34 @@ namespace SPCreateDB.Tests
                 Assert.Equal("RegionId = 2", (string)history["MergeArticles"]["AccessHistory"]["SubsetFilterClause"]);
                 Assert.Equal(2, (int)history["SnapshotStatus"]);
                 Assert.Equal(2, (int)history["MergeSubscriptions"][REGION_ONE + ":SecurePerfectHistory"]["MergeStatus"]);
+            }
+        }
+
+        private static void SetAliasCounters(string strInstance, object oAlias, object oManualAlias)
+        {
+            // Unpooled: a pooled connection would outlive this test's server and fail the next test that shares its string.
+            using (SqlConnection cn = new SqlConnection("Data Source=" + strInstance + ";Initial Catalog=SecurePerfect;User ID=sa;Password=SaPassw0rd;Pooling=false"))
+            {
+                SqlCommand cmd = new SqlCommand("UPDATE ParameterTable SET Alias = @alias, ManualAlias = @manualalias", cn);
+                cmd.Parameters.AddWithValue("@alias", oAlias);
+                cmd.Parameters.AddWithValue("@manualalias", oManualAlias);
+                cn.Open();
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        [Fact]
+        public void UnreadableGlobalAliasCountersKeepTheRegionsOwn()
+        {
+            using (clsTestEnvironment env = new clsTestEnvironment())
+            {
+                env.Succeeds("global", clsTestEnvironment.GlobalSettings);
+                SetAliasCounters(GLOBAL, DBNull.Value, 700);
+                SetAliasCounters(REGION_ONE, 25, 9);
+                env.Succeeds("regional", clsTestEnvironment.RegionOneSettings);
+
+                JToken parameters = env.Table(REGION_ONE, "SecurePerfect", "ParameterTable")["Rows"][0];
+                Assert.Equal(new[] { 25, 9 }, new[] { (int)parameters["Alias"], (int)parameters["ManualAlias"] });
             }
         }
 
