@@ -1670,40 +1670,35 @@ namespace SPCreateDB
                     case enumGlobalThread.DISTRIBUTOR:
                         m_pbDatabase.Value = 5;
                         m_lblProcessing.Text = "Creating Distributor...";
-                        ThreadStart threadDelegateOne = new ThreadStart(CreateDistributor);
-                        m_Thread = new Thread(threadDelegateOne);
+                        m_Thread = new Thread(new ThreadStart(CreateDistributor));
                         m_Thread.Name = "Create Distributor Thread";
                         m_Thread.Start();
                         break;
                     case enumGlobalThread.PUBLISHER:
                         m_lblProcessing.Text = "Creating Publisher...";
                         m_pbDatabase.Value = 5;
-                        ThreadStart threadDelegateTwo = new ThreadStart(CreatePublisher);
-                        m_Thread = new Thread(threadDelegateTwo);
+                        m_Thread = new Thread(new ThreadStart(CreatePublisher));
                         m_Thread.Name = "Create Publisher Thread";
                         m_Thread.Start();
                         break;
                     case enumGlobalThread.AGENT_PROFILE:
                         m_lblProcessing.Text = "Creating Agent Profile...";
                         m_pbDatabase.Value = 10;
-                        ThreadStart threadDelegateSeven = new ThreadStart(CreateAgentProfile);
-                        m_Thread = new Thread(threadDelegateSeven);
+                        m_Thread = new Thread(new ThreadStart(CreateAgentProfile));
                         m_Thread.Name = "Create Agent Profile Thread";
                         m_Thread.Start();
                         break;
                     case enumGlobalThread.ARTICLES:
                         m_lblProcessing.Text = "Creating Publication/Articles...";
                         m_pbDatabase.Value = 15;
-                        ThreadStart threadDelegateThree = new ThreadStart(CreatePublicationArticles);
-                        m_Thread = new Thread(threadDelegateThree);
+                        m_Thread = new Thread(new ThreadStart(CreatePublicationArticles));
                         m_Thread.Name = "Create Publication Articles Thread";
                         m_Thread.Start();
                         break;
                     case enumGlobalThread.AGENT:
                         m_lblProcessing.Text = "Starting SnapShot Agent...";
                         m_pbDatabase.Value = 95;
-                        ThreadStart threadDelegateFour = new ThreadStart(StartSnapShotAgent);
-                        m_Thread = new Thread(threadDelegateFour);
+                        m_Thread = new Thread(new ThreadStart(StartSnapShotAgent));
                         m_Thread.Name = "Start Snapshot Agent Thread";
                         m_Thread.Start();
                         break;
@@ -1715,8 +1710,7 @@ namespace SPCreateDB
                         m_lblProcessing.Visible = true;
                         m_pbDatabase.Value = 1;
                         m_lblProcessing.Text = "Adding Global Edition Secure Perfect History ...";
-                        ThreadStart threadDelegateSix = new ThreadStart(CreateGlobalEditionHistoryTables);
-                        m_Thread = new Thread(threadDelegateSix);
+                        m_Thread = new Thread(new ThreadStart(CreateGlobalEditionHistoryTables));
                         m_Thread.Name = "Create Global History Thread";
                         m_Thread.Start();
                         break;
@@ -1726,8 +1720,7 @@ namespace SPCreateDB
                         // Region records are refreshed on the UI thread before the default-region
                         // worker starts.
                         UpdateRegionInformation();
-                        ThreadStart threadDelegateFive = new ThreadStart(SetDefaultRegion);
-                        m_Thread = new Thread(threadDelegateFive);
+                        m_Thread = new Thread(new ThreadStart(SetDefaultRegion));
                         m_Thread.Name = "Set Default Region Thread";
                         m_Thread.Start();
                         break;
@@ -1768,22 +1761,19 @@ namespace SPCreateDB
                         m_pbDatabase.Visible = true;
                         m_lblProcessing.Visible = true;
                         m_pbDatabase.Value = 1;
-                        ThreadStart threadDelegateRa = new ThreadStart(StartSnapShotAgent);
-                        m_Thread = new Thread(threadDelegateRa);
+                        m_Thread = new Thread(new ThreadStart(StartSnapShotAgent));
                         m_Thread.Start();
                         break;
                     case enumRegionalThread.SUBSCRIPTION:
                         m_pbDatabase.Value = 100;
                         m_lblProcessing.Text = "Creating Subscription...";
-                        ThreadStart threadDelegateRb = new ThreadStart(CreateRegionalSubscription);
-                        m_Thread = new Thread(threadDelegateRb);
+                        m_Thread = new Thread(new ThreadStart(CreateRegionalSubscription));
                         m_Thread.Start();
                         break;
                     case enumRegionalThread.MERGE_AGENT:
                         m_lblProcessing.Text = "Starting Merge Agent...";
                         m_pbDatabase.Value = 100;
-                        ThreadStart threadDelegateRc = new ThreadStart(StartMergeAgent);
-                        m_Thread = new Thread(threadDelegateRc);
+                        m_Thread = new Thread(new ThreadStart(StartMergeAgent));
                         m_Thread.Start();
                         break;
                     case enumRegionalThread.DEFAULT_REGION_ID:
@@ -1792,37 +1782,32 @@ namespace SPCreateDB
                         // The alias counters are copied on the UI thread before the default-region
                         // worker starts.
                         VerifyAliasing();
-                        ThreadStart threadDelegateRd = new ThreadStart(SetDefaultRegion);
-                        m_Thread = new Thread(threadDelegateRd);
+                        m_Thread = new Thread(new ThreadStart(SetDefaultRegion));
                         m_Thread.Start();
                         break;
                     case enumRegionalThread.HISTORY_ARTICLES:
                         SetHistoryPublicationName();
                         m_lblProcessing.Text = "Creating History Publication/Articles...";
                         m_pbDatabase.Value = 33;
-                        ThreadStart threadDelegateRe = new ThreadStart(CreateHistoryPublication);
-                        m_Thread = new Thread(threadDelegateRe);
+                        m_Thread = new Thread(new ThreadStart(CreateHistoryPublication));
                         m_Thread.Start();
                         break;
                     case enumRegionalThread.HISTORY_SUBSCRIPTION:
                         m_lblProcessing.Text = "Creating History Subscription...";
                         m_pbDatabase.Value = 66;
-                        ThreadStart threadDelegateRf = new ThreadStart(CreateHistorySubscription);
-                        m_Thread = new Thread(threadDelegateRf);
+                        m_Thread = new Thread(new ThreadStart(CreateHistorySubscription));
                         m_Thread.Start();
                         break;
                     case enumRegionalThread.HISTORY_AGENT:
                         m_lblProcessing.Text = "Starting History SnapShot Agent...";
                         m_pbDatabase.Value = 100;
-                        ThreadStart threadDelegateRg = new ThreadStart(StartHistorySnapShotAgent);
-                        m_Thread = new Thread(threadDelegateRg);
+                        m_Thread = new Thread(new ThreadStart(StartHistorySnapShotAgent));
                         m_Thread.Start();
                         break;
                     case enumRegionalThread.HISTORY_MERGE_AGENT:
                         m_lblProcessing.Text = "Starting History Distribution Agent...";
                         m_pbDatabase.Value = 100;
-                        ThreadStart threadDelegateRh = new ThreadStart(StartHistoryMergeAgent);
-                        m_Thread = new Thread(threadDelegateRh);
+                        m_Thread = new Thread(new ThreadStart(StartHistoryMergeAgent));
                         m_Thread.Start();
                         break;
                     case enumRegionalThread.SEND_COMPLETION_MESSAGE:
@@ -1863,8 +1848,7 @@ namespace SPCreateDB
                         m_pbDatabase.Value = 1;
                         m_lblProcessing.Text = "Updating Region Id Information ...";
                         UpdateRegionInformation();
-                        ThreadStart threadDelegateRd = new ThreadStart(SetDefaultRegion);
-                        m_Thread = new Thread(threadDelegateRd);
+                        m_Thread = new Thread(new ThreadStart(SetDefaultRegion));
                         m_Thread.Start();
                         break;
                     case enumDefaultThread.SEND_COMPLETION_MESSAGE:
@@ -1904,15 +1888,13 @@ namespace SPCreateDB
                         m_lblProcessing.Visible = true;
                         m_pbDatabase.Value = 1;
                         m_lblProcessing.Text = "Synchronizing Regions...";
-                        ThreadStart threadDelegateSix = new ThreadStart(SynchronizeRegions);
-                        m_Thread = new Thread(threadDelegateSix);
+                        m_Thread = new Thread(new ThreadStart(SynchronizeRegions));
                         m_Thread.Start();
                         break;
                     case 1:
                         m_pbDatabase.Value = 50;
                         m_lblProcessing.Text = "Removing Subscribers, Subscriptions and Articles...";
-                        ThreadStart threadDelegateSeven = new ThreadStart(RemoveAll);
-                        m_Thread = new Thread(threadDelegateSeven);
+                        m_Thread = new Thread(new ThreadStart(RemoveAll));
                         m_Thread.Start();
                         break;
                     case 2:
@@ -1955,36 +1937,31 @@ namespace SPCreateDB
                         m_pbDatabase.Visible = true;
                         m_lblProcessing.Visible = true;
                         m_pbDatabase.Value = 1;
-                        ThreadStart threadDelegateGEn = new ThreadStart(CreateDistributor);
-                        m_Thread = new Thread(threadDelegateGEn);
+                        m_Thread = new Thread(new ThreadStart(CreateDistributor));
                         m_Thread.Start();
                         break;
                     case enumRecreateGlobalThread.PUBLISHER:
                         m_lblProcessing.Text = "Re-Creating Publisher...";
                         m_pbDatabase.Value = 50;
-                        ThreadStart threadDelegateTw = new ThreadStart(CreatePublisher);
-                        m_Thread = new Thread(threadDelegateTw);
+                        m_Thread = new Thread(new ThreadStart(CreatePublisher));
                         m_Thread.Start();
                         break;
                     case enumRecreateGlobalThread.ARTICLES:
                         m_lblProcessing.Text = "Re-Creating Articles...";
                         m_pbDatabase.Value = 75;
-                        ThreadStart threadDelegateTh = new ThreadStart(CreatePublicationArticles);
-                        m_Thread = new Thread(threadDelegateTh);
+                        m_Thread = new Thread(new ThreadStart(CreatePublicationArticles));
                         m_Thread.Start();
                         break;
                     case enumRecreateGlobalThread.AGENT:
                         m_lblProcessing.Text = "Starting SnapShot Agent...";
                         m_pbDatabase.Value = 100;
-                        ThreadStart threadDelegateFo = new ThreadStart(StartSnapShotAgent);
-                        m_Thread = new Thread(threadDelegateFo);
+                        m_Thread = new Thread(new ThreadStart(StartSnapShotAgent));
                         m_Thread.Start();
                         break;
                     case enumRecreateGlobalThread.SUBSCRIPTION:
                         m_lblProcessing.Text = "Re-Creating Subscriptions...";
                         m_pbDatabase.Value = 100;
-                        ThreadStart threadDelegateSu = new ThreadStart(RebuildRegionalSubscriptions);
-                        m_Thread = new Thread(threadDelegateSu);
+                        m_Thread = new Thread(new ThreadStart(RebuildRegionalSubscriptions));
                         m_Thread.Start();
                         break;
                     case enumRecreateGlobalThread.SEND_COMPLETION_MESSAGE:
