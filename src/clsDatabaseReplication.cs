@@ -154,13 +154,12 @@ namespace SPCreateDB
             // Returns false if the service runs as LocalSystem or if the account lookup throws.
             bool bResponse = true;
             string strAccount = "";
-            string strLocalSystem = LOCAL_SYSTEM;
             try
             {
                 GetServiceAccount(strServiceName, ref strAccount);
-                if (strAccount.Equals(strLocalSystem))
+                if (strAccount.Equals(LOCAL_SYSTEM))
                 {
-                    string strMsg = "Your SQL Services for " + strServiceName + " is running under the " + strLocalSystem + " account. " +
+                    string strMsg = "Your SQL Services for " + strServiceName + " is running under the " + LOCAL_SYSTEM + " account. " +
                         "Please change your service account to log-in under a domain user account with administrative privileges.";
                     SendErrorMessage(strMsg);
                     m_cUtility.WriteFile(strMsg);
@@ -334,14 +333,12 @@ namespace SPCreateDB
         {
             bool bResponse = false;
             bool bGlobalResponse = true;
-            RegisteredSubscriber rSub;
             try
             {
                 if (ConnectWithDMO())
                 {
-                    foreach (RegisteredSubscriber rs in SqlServer.Replication.Publisher.RegisteredSubscribers)
+                    foreach (RegisteredSubscriber rSub in SqlServer.Replication.Publisher.RegisteredSubscribers)
                     {
-                        rSub = rs;
                         try
                         {
                             rSub.Remove();
@@ -478,7 +475,7 @@ namespace SPCreateDB
                 {
                     // Item throws when no publisher has this name, so the exception is the test
                     // for "not found".
-                    object o = m_sqlServer.Replication.Distributor.DistributionPublishers.Item(m_cDatabase.InstanceName);
+                    m_sqlServer.Replication.Distributor.DistributionPublishers.Item(m_cDatabase.InstanceName);
                     bFound = true;
                     m_cUtility.WriteFile("Publisher already exists; We will not attempt to create one.");
                     ThreadAlert(this, new EventArgs());
@@ -1015,7 +1012,7 @@ namespace SPCreateDB
                     }
 
                 }
-                ReplicationDatabase db = server.Replication.ReplicationDatabases.Item(strDatabase);
+                server.Replication.ReplicationDatabases.Item(strDatabase);
                 return strDatabase;
             }
             catch (System.Exception)
@@ -1023,7 +1020,7 @@ namespace SPCreateDB
                 // If the exact name is not found, DMO is asked for the name with one trailing
                 // space. The name that matched is returned so callers use it as DMO knows it. If
                 // neither form exists, this second lookup throws to the caller.
-                ReplicationDatabase db = server.Replication.ReplicationDatabases.Item(strDatabase + " ");
+                server.Replication.ReplicationDatabases.Item(strDatabase + " ");
                 return strDatabase + " ";
             }
         }
@@ -1046,14 +1043,14 @@ namespace SPCreateDB
                         SendErrorMessage("Unable to verify database. Could not connect to Server.");
                     }
                 }
-                Database db = server.Databases.Item(strDatabase, "dbo") as Database;
+                server.Databases.Item(strDatabase, "dbo");
                 return strDatabase;
             }
             catch (System.Exception)
             {
                 // Uses the same trailing-space fallback as VerifyPublicationDatabase, but checks
                 // server.Databases instead of the replication databases.
-                Database db = server.Databases.Item(strDatabase + " ", "dbo") as Database;
+                server.Databases.Item(strDatabase + " ", "dbo");
                 return strDatabase + " ";
             }
         }
@@ -1222,9 +1219,9 @@ namespace SPCreateDB
                     if (j.Name.StartsWith(strJobName) && j.Category.Equals(REPL_SNAPSHOT))
                     {
                         js = j.JobSchedules.Item(JOB_SCHEDULE_ITEM);
-                        ((Schedule)js.Schedule).FrequencyType = SQLDMO_FREQUENCY_TYPE.SQLDMOFreq_OneTime;
-                        ((Schedule)js.Schedule).ActiveStartDate = date;
-                        ((Schedule)js.Schedule).ActiveStartTimeOfDay = time;
+                        js.Schedule.FrequencyType = SQLDMO_FREQUENCY_TYPE.SQLDMOFreq_OneTime;
+                        js.Schedule.ActiveStartDate = date;
+                        js.Schedule.ActiveStartTimeOfDay = time;
                         js.Schedule.DoAlter();
                     }
                 }
@@ -2422,9 +2419,7 @@ namespace SPCreateDB
             string strStartMsg;
             try
             {
-                SQLServer tmpSqlServer = m_sqlRemoteServer;
-
-                tmpSqlServer.ExecuteWithResultsAndMessages("exec msdb.dbo.sp_start_job @job_name = N'" + EscapeSqlString(m_cDatabase.InstanceName + "-" + PUBLICATION_NAME_HISTORY) + "'",
+                m_sqlRemoteServer.ExecuteWithResultsAndMessages("exec msdb.dbo.sp_start_job @job_name = N'" + EscapeSqlString(m_cDatabase.InstanceName + "-" + PUBLICATION_NAME_HISTORY) + "'",
                     SQLDMO_EXEC_TYPE.SQLDMOExec_Default, out strStartMsg);
 
                 // The default region values are reapplied once the history merge job has been
@@ -2506,7 +2501,7 @@ namespace SPCreateDB
                             // The lookup throws for a column that is missing in the target table.
                             // Only those columns are added, and existing ones are left as they
                             // are.
-                            Column column = newTable.Columns.Item(col.Name) as Column;
+                            newTable.Columns.Item(col.Name);
                         }
                         catch
                         {
@@ -2637,8 +2632,7 @@ namespace SPCreateDB
                     dbFile.FileGrowth = 10;
                     dbFile.PrimaryFile = true;
 
-                    FileGroup fileGroup = new FileGroupClass();
-                    fileGroup = (FileGroup)geHistDB.FileGroups.Item("PRIMARY");
+                    FileGroup fileGroup = (FileGroup)geHistDB.FileGroups.Item("PRIMARY");
                     fileGroup.DBFiles.Add(dbFile);
 
                     LogFile logFile = new LogFileClass();
@@ -2706,8 +2700,7 @@ namespace SPCreateDB
                     Database db = m_sqlServer.Databases.Item(VerifyDatabase(SECUREPERFECTHISTORY, m_sqlServer), "dbo") as Database;
                     foreach (SQLDMO.Table table in db.Tables)
                     {
-                        string str1 = table.Name;
-                        if (alTables.Contains(str1))
+                        if (alTables.Contains(table.Name))
                         {
                             CopyTableSQL2000(geHistDB, table);
                         }
@@ -2762,8 +2755,7 @@ namespace SPCreateDB
                     dbFile.FileGrowth = 10;
                     dbFile.PrimaryFile = true;
 
-                    FileGroup fileGroup = new FileGroupClass();
-                    fileGroup = (FileGroup)geHistDB.FileGroups.Item("PRIMARY");
+                    FileGroup fileGroup = (FileGroup)geHistDB.FileGroups.Item("PRIMARY");
                     fileGroup.DBFiles.Add(dbFile);
 
                     LogFile logFile = new LogFileClass();
@@ -2832,10 +2824,9 @@ namespace SPCreateDB
                     Database db = m_sqlServer.Databases.Item(VerifyDatabase(SECUREPERFECTHISTORY, m_sqlServer), "dbo") as Database;
                     foreach (SQLDMO.Table table in db.Tables)
                     {
-                        string str1 = table.Name;
-                        if (alTables.Contains(str1))
+                        if (alTables.Contains(table.Name))
                         {
-                            m_cUtility.WriteFile("Copy table: " + str1 + " to database: " + geHistDB.Name.ToString() + ".");
+                            m_cUtility.WriteFile("Copy table: " + table.Name + " to database: " + geHistDB.Name.ToString() + ".");
                             CopyTable(geHistDB, table);
                         }
                     }
@@ -2907,7 +2898,7 @@ namespace SPCreateDB
                         allColumns += col.Name + ", ";
                         try
                         {
-                            Column column = newTable.Columns.Item(col.Name) as Column;
+                            newTable.Columns.Item(col.Name);
                         }
                         catch
                         {
