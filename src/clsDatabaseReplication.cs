@@ -1393,8 +1393,8 @@ namespace SPCreateDB
         private void AddJobTask(string strJobID)
         {
             Job job = null;
-            JobStepClass jsClassOne = null;
-            JobStepClass jsClassTwo = null;
+            JobStepClass jsLock = null;
+            JobStepClass jsUnlock = null;
             string strStored = null;
 
             try
@@ -1403,29 +1403,29 @@ namespace SPCreateDB
                 // steps are added and the job stays as it was.
                 if ((strStored = AddMutexStored()) != null)
                 {
-                    jsClassOne = new JobStepClass();
+                    jsLock = new JobStepClass();
                     // The lock step is inserted as step 2 and the unlock step as step 4, so they
                     // bracket the job's existing step 3. The renumbering that follows depends on
                     // these IDs.
-                    jsClassOne.StepID = 2;
-                    jsClassOne.Name = "Check Database Mutex - Lock";
-                    jsClassOne.OnSuccessAction = SQLDMO_JOBSTEPACTION_TYPE.SQLDMOJobStepAction_GotoNextStep;
-                    jsClassOne.Command = "EXEC SecurePerfect.." + strStored + " 1 -- lock";
-                    jsClassOne.RetryAttempts = 0;
+                    jsLock.StepID = 2;
+                    jsLock.Name = "Check Database Mutex - Lock";
+                    jsLock.OnSuccessAction = SQLDMO_JOBSTEPACTION_TYPE.SQLDMOJobStepAction_GotoNextStep;
+                    jsLock.Command = "EXEC SecurePerfect.." + strStored + " 1 -- lock";
+                    jsLock.RetryAttempts = 0;
 
-                    jsClassTwo = new JobStepClass();
-                    jsClassTwo.StepID = 4;
-                    jsClassTwo.Name = "Check Database Mutex - Unlock";
-                    jsClassTwo.OnSuccessAction = SQLDMO_JOBSTEPACTION_TYPE.SQLDMOJobStepAction_QuitWithSuccess;
-                    jsClassTwo.OnFailAction = SQLDMO_JOBSTEPACTION_TYPE.SQLDMOJobStepAction_GotoNextStep;
-                    jsClassTwo.Command = "EXEC SecurePerfect.." + strStored + " 0 -- unlock";
-                    jsClassTwo.RetryAttempts = 0;
+                    jsUnlock = new JobStepClass();
+                    jsUnlock.StepID = 4;
+                    jsUnlock.Name = "Check Database Mutex - Unlock";
+                    jsUnlock.OnSuccessAction = SQLDMO_JOBSTEPACTION_TYPE.SQLDMOJobStepAction_QuitWithSuccess;
+                    jsUnlock.OnFailAction = SQLDMO_JOBSTEPACTION_TYPE.SQLDMOJobStepAction_GotoNextStep;
+                    jsUnlock.Command = "EXEC SecurePerfect.." + strStored + " 0 -- unlock";
+                    jsUnlock.RetryAttempts = 0;
 
                     job = m_sqlRemoteServer.JobServer.GetJobByID(strJobID, true);
 
                     job.BeginAlter();
-                    job.JobSteps.Add(jsClassOne);
-                    job.JobSteps.Add(jsClassTwo);
+                    job.JobSteps.Add(jsLock);
+                    job.JobSteps.Add(jsUnlock);
                     job.DoAlter();
 
                     JobStep js = job.JobSteps.ItemByID(3);
@@ -1464,18 +1464,18 @@ namespace SPCreateDB
                         cn.Close();
                     }
 
-                    JobSchedule js2 = job.JobSchedules.Item(JOB_SCHEDULE_ITEM);
+                    JobSchedule jobSchedule = job.JobSchedules.Item(JOB_SCHEDULE_ITEM);
 
-                    Schedule s2 = js2.Schedule;
+                    Schedule schedule = jobSchedule.Schedule;
                     DateTime dt = DateTime.Now;
                     int date = dt.Year * 10000 + dt.Month * 100 + dt.Day;
                     // The merge job's start time is staggered by the number of regions, counted in
                     // minutes in HHMMSS form. For example, 3 rows in Region give 300, which is
                     // 00:03:00. A count of 0, including when the query failed, gives midnight.
                     int time = nRegionCnt * 100;
-                    s2.ActiveStartDate = date;
-                    s2.ActiveStartTimeOfDay = time;
-                    s2.DoAlter();
+                    schedule.ActiveStartDate = date;
+                    schedule.ActiveStartTimeOfDay = time;
+                    schedule.DoAlter();
                 }
                 else
                 {
@@ -2456,27 +2456,27 @@ namespace SPCreateDB
             // A failure adding one column is logged and does not stop the table copy.
             try
             {
-                Column colCol = new Column();
-                colCol.Name = col.Name;
-                colCol.Datatype = col.Datatype;
-                colCol.NumericScale = col.NumericScale;
-                colCol.NumericPrecision = col.NumericPrecision;
-                colCol.Length = col.Length;
+                Column colNew = new Column();
+                colNew.Name = col.Name;
+                colNew.Datatype = col.Datatype;
+                colNew.NumericScale = col.NumericScale;
+                colNew.NumericPrecision = col.NumericPrecision;
+                colNew.Length = col.Length;
                 if (col.DRIDefault.Text != null)
                 {
-                    colCol.DRIDefault.Text = col.DRIDefault.Text;
-                    colCol.DRIDefault.Name = col.DRIDefault.Name;
+                    colNew.DRIDefault.Text = col.DRIDefault.Text;
+                    colNew.DRIDefault.Name = col.DRIDefault.Name;
                 }
-                colCol.Identity = col.Identity;
-                if (colCol.Identity)
+                colNew.Identity = col.Identity;
+                if (colNew.Identity)
                 {
-                    colCol.IdentitySeed = col.IdentitySeed;
-                    colCol.IdentityIncrement = col.IdentityIncrement;
+                    colNew.IdentitySeed = col.IdentitySeed;
+                    colNew.IdentityIncrement = col.IdentityIncrement;
                 }
-                colCol.AllowNulls = col.AllowNulls;
-                colCol.IsRowGuidCol = col.IsRowGuidCol;
+                colNew.AllowNulls = col.AllowNulls;
+                colNew.IsRowGuidCol = col.IsRowGuidCol;
 
-                table.Columns.Add(colCol);
+                table.Columns.Add(colNew);
             }
             catch (System.Exception e)
             {
@@ -2854,27 +2854,27 @@ namespace SPCreateDB
         {
             try
             {
-                Column colCol = new Column();
-                colCol.Name = col.Name;
-                colCol.Datatype = col.Datatype;
-                colCol.NumericScale = col.NumericScale;
-                colCol.NumericPrecision = col.NumericPrecision;
-                colCol.Length = col.Length;
+                Column colNew = new Column();
+                colNew.Name = col.Name;
+                colNew.Datatype = col.Datatype;
+                colNew.NumericScale = col.NumericScale;
+                colNew.NumericPrecision = col.NumericPrecision;
+                colNew.Length = col.Length;
                 if (col.DRIDefault.Text != null)
                 {
-                    colCol.DRIDefault.Text = col.DRIDefault.Text;
-                    colCol.DRIDefault.Name = col.DRIDefault.Name;
+                    colNew.DRIDefault.Text = col.DRIDefault.Text;
+                    colNew.DRIDefault.Name = col.DRIDefault.Name;
                 }
-                colCol.Identity = col.Identity;
-                if (colCol.Identity)
+                colNew.Identity = col.Identity;
+                if (colNew.Identity)
                 {
-                    colCol.IdentitySeed = col.IdentitySeed;
-                    colCol.IdentityIncrement = col.IdentityIncrement;
+                    colNew.IdentitySeed = col.IdentitySeed;
+                    colNew.IdentityIncrement = col.IdentityIncrement;
                 }
-                colCol.AllowNulls = col.AllowNulls;
-                colCol.IsRowGuidCol = col.IsRowGuidCol;
+                colNew.AllowNulls = col.AllowNulls;
+                colNew.IsRowGuidCol = col.IsRowGuidCol;
 
-                table.Columns.Add(colCol);
+                table.Columns.Add(colNew);
             }
             catch (System.Exception e)
             {
@@ -3581,33 +3581,33 @@ namespace SPCreateDB
 
             string strJobId = "";
 
-            DataSet dsSnapShot = new DataSet();
-            DataTable dtSnapShot = dsSnapShot.Tables.Add("PublicationInfo");
-            dtSnapShot.Columns.Add("id", typeof(int));
-            dtSnapShot.Columns.Add("name", typeof(string));
-            dtSnapShot.Columns.Add("publisher_security_mode", typeof(Int16));
-            dtSnapShot.Columns.Add("publisher_login", typeof(string));
-            dtSnapShot.Columns.Add("publisher_password", typeof(string));
-            dtSnapShot.Columns.Add("job_id", typeof(string));
-            dtSnapShot.Columns.Add("job_login", typeof(string));
-            dtSnapShot.Columns.Add("job_password", typeof(string));
-            dtSnapShot.Columns.Add("schedule_name", typeof(string));
-            dtSnapShot.Columns.Add("frequency_type", typeof(int));
-            dtSnapShot.Columns.Add("frequency_interval", typeof(int));
-            dtSnapShot.Columns.Add("frequency_subday_type", typeof(int));
-            dtSnapShot.Columns.Add("frequency_subday_interval", typeof(int));
-            dtSnapShot.Columns.Add("frequency_relative_interval", typeof(int));
-            dtSnapShot.Columns.Add("frequency_recurrence_factor", typeof(int));
-            dtSnapShot.Columns.Add("active_start_date", typeof(int));
-            dtSnapShot.Columns.Add("active_end_date", typeof(int));
-            dtSnapShot.Columns.Add("active_start_time", typeof(int));
-            dtSnapShot.Columns.Add("active_end_time", typeof(int));
+            DataSet dsPublication = new DataSet();
+            DataTable dtPublication = dsPublication.Tables.Add("PublicationInfo");
+            dtPublication.Columns.Add("id", typeof(int));
+            dtPublication.Columns.Add("name", typeof(string));
+            dtPublication.Columns.Add("publisher_security_mode", typeof(Int16));
+            dtPublication.Columns.Add("publisher_login", typeof(string));
+            dtPublication.Columns.Add("publisher_password", typeof(string));
+            dtPublication.Columns.Add("job_id", typeof(string));
+            dtPublication.Columns.Add("job_login", typeof(string));
+            dtPublication.Columns.Add("job_password", typeof(string));
+            dtPublication.Columns.Add("schedule_name", typeof(string));
+            dtPublication.Columns.Add("frequency_type", typeof(int));
+            dtPublication.Columns.Add("frequency_interval", typeof(int));
+            dtPublication.Columns.Add("frequency_subday_type", typeof(int));
+            dtPublication.Columns.Add("frequency_subday_interval", typeof(int));
+            dtPublication.Columns.Add("frequency_relative_interval", typeof(int));
+            dtPublication.Columns.Add("frequency_recurrence_factor", typeof(int));
+            dtPublication.Columns.Add("active_start_date", typeof(int));
+            dtPublication.Columns.Add("active_end_date", typeof(int));
+            dtPublication.Columns.Add("active_start_time", typeof(int));
+            dtPublication.Columns.Add("active_end_time", typeof(int));
 
             SqlConnection cn = new SqlConnection(strConnectString);
 
             try
             {
-                dtSnapShot.Clear();
+                dtPublication.Clear();
                 SqlCommand cmd = new SqlCommand("sp_helppublication_snapshot", cn);
                 cmd.CommandType = CommandType.StoredProcedure;
 
@@ -3617,13 +3617,13 @@ namespace SPCreateDB
                 SqlDataAdapter da = new SqlDataAdapter();
                 cn.Open();
                 da.SelectCommand = cmd;
-                da.Fill(dsSnapShot, "PublicationInfo");
+                da.Fill(dsPublication, "PublicationInfo");
 
-                for (int i = 0; i < dtSnapShot.Rows.Count; i++)
+                for (int i = 0; i < dtPublication.Rows.Count; i++)
                 {
                     try
                     {
-                        DataRow row = dtSnapShot.Rows[0];
+                        DataRow row = dtPublication.Rows[0];
                         strJobId = row["job_id"].ToString();
                     }
                     catch (Exception e)
@@ -3656,38 +3656,38 @@ namespace SPCreateDB
             string subscriber = "";
             string subscriberDb = "";
 
-            DataSet dsSnapShot = new DataSet();
-            DataTable dtSnapShot = dsSnapShot.Tables.Add("MergeAgentStatus");
-            dtSnapShot.Columns.Add("status", typeof(int));
-            dtSnapShot.Columns.Add("warning", typeof(int));
-            dtSnapShot.Columns.Add("subscriber", typeof(string));
-            dtSnapShot.Columns.Add("subscriber_db", typeof(string));
-            dtSnapShot.Columns.Add("publisher_db", typeof(string));
-            dtSnapShot.Columns.Add("publication", typeof(string));
-            dtSnapShot.Columns.Add("publication_type", typeof(int));
-            dtSnapShot.Columns.Add("subtype", typeof(int));
-            dtSnapShot.Columns.Add("latency", typeof(int));
-            dtSnapShot.Columns.Add("latencythreshold", typeof(int));
-            dtSnapShot.Columns.Add("agentnotrunning", typeof(int));
-            dtSnapShot.Columns.Add("agentnotrunningthreshold", typeof(int));
-            dtSnapShot.Columns.Add("timetoexpiration", typeof(int));
-            dtSnapShot.Columns.Add("expirationthreshold", typeof(int));
-            dtSnapShot.Columns.Add("last_distsync", typeof(string));
-            dtSnapShot.Columns.Add("distribution_agentname", typeof(string));
-            dtSnapShot.Columns.Add("mergeagentname", typeof(string));
-            dtSnapShot.Columns.Add("mergesubscriptionfriendlyname", typeof(string));
-            dtSnapShot.Columns.Add("mergeagentlocation", typeof(string));
-            dtSnapShot.Columns.Add("mergeconnectiontype", typeof(int));
-            dtSnapShot.Columns.Add("mergePerformance", typeof(int));
-            dtSnapShot.Columns.Add("mergerunspeed", typeof(float));
-            dtSnapShot.Columns.Add("mergerunduration", typeof(int));
-            dtSnapShot.Columns.Add("monitorranking", typeof(int));
-            dtSnapShot.Columns.Add("distributionagentjobid", typeof(int));
-            dtSnapShot.Columns.Add("mergeagentjobid", typeof(byte[]));
-            dtSnapShot.Columns.Add("distributionagentid", typeof(int));
-            dtSnapShot.Columns.Add("distributionagentprofileid", typeof(int));
-            dtSnapShot.Columns.Add("mergeagentid", typeof(int));
-            dtSnapShot.Columns.Add("mergeagentprofileid", typeof(int));
+            DataSet dsMergeAgent = new DataSet();
+            DataTable dtMergeAgent = dsMergeAgent.Tables.Add("MergeAgentStatus");
+            dtMergeAgent.Columns.Add("status", typeof(int));
+            dtMergeAgent.Columns.Add("warning", typeof(int));
+            dtMergeAgent.Columns.Add("subscriber", typeof(string));
+            dtMergeAgent.Columns.Add("subscriber_db", typeof(string));
+            dtMergeAgent.Columns.Add("publisher_db", typeof(string));
+            dtMergeAgent.Columns.Add("publication", typeof(string));
+            dtMergeAgent.Columns.Add("publication_type", typeof(int));
+            dtMergeAgent.Columns.Add("subtype", typeof(int));
+            dtMergeAgent.Columns.Add("latency", typeof(int));
+            dtMergeAgent.Columns.Add("latencythreshold", typeof(int));
+            dtMergeAgent.Columns.Add("agentnotrunning", typeof(int));
+            dtMergeAgent.Columns.Add("agentnotrunningthreshold", typeof(int));
+            dtMergeAgent.Columns.Add("timetoexpiration", typeof(int));
+            dtMergeAgent.Columns.Add("expirationthreshold", typeof(int));
+            dtMergeAgent.Columns.Add("last_distsync", typeof(string));
+            dtMergeAgent.Columns.Add("distribution_agentname", typeof(string));
+            dtMergeAgent.Columns.Add("mergeagentname", typeof(string));
+            dtMergeAgent.Columns.Add("mergesubscriptionfriendlyname", typeof(string));
+            dtMergeAgent.Columns.Add("mergeagentlocation", typeof(string));
+            dtMergeAgent.Columns.Add("mergeconnectiontype", typeof(int));
+            dtMergeAgent.Columns.Add("mergePerformance", typeof(int));
+            dtMergeAgent.Columns.Add("mergerunspeed", typeof(float));
+            dtMergeAgent.Columns.Add("mergerunduration", typeof(int));
+            dtMergeAgent.Columns.Add("monitorranking", typeof(int));
+            dtMergeAgent.Columns.Add("distributionagentjobid", typeof(int));
+            dtMergeAgent.Columns.Add("mergeagentjobid", typeof(byte[]));
+            dtMergeAgent.Columns.Add("distributionagentid", typeof(int));
+            dtMergeAgent.Columns.Add("distributionagentprofileid", typeof(int));
+            dtMergeAgent.Columns.Add("mergeagentid", typeof(int));
+            dtMergeAgent.Columns.Add("mergeagentprofileid", typeof(int));
 
             SqlConnection cn = new SqlConnection(strConnectString);
 
@@ -3696,7 +3696,7 @@ namespace SPCreateDB
                 try
                 {
                     m_cUtility.WriteFile("Clear data table for merge agent handler.");
-                    dtSnapShot.Clear();
+                    dtMergeAgent.Clear();
                     SqlCommand cmd = new SqlCommand(DISTRIBUTOR_NAME + "..sp_replmonitorhelpsubscription", cn);
                     cmd.CommandType = CommandType.StoredProcedure;
 
@@ -3719,14 +3719,14 @@ namespace SPCreateDB
                     SqlDataAdapter da = new SqlDataAdapter();
                     cn.Open();
                     da.SelectCommand = cmd;
-                    da.Fill(dsSnapShot, "MergeAgentStatus");
-                    m_cUtility.WriteFile("Fill dataset for merge agent status. Rows available: " + dtSnapShot.Rows.Count.ToString());
+                    da.Fill(dsMergeAgent, "MergeAgentStatus");
+                    m_cUtility.WriteFile("Fill dataset for merge agent status. Rows available: " + dtMergeAgent.Rows.Count.ToString());
 
-                    for (int i = 0; i < dtSnapShot.Rows.Count; i++)
+                    for (int i = 0; i < dtMergeAgent.Rows.Count; i++)
                     {
                         try
                         {
-                            DataRow row = dtSnapShot.Rows[i];
+                            DataRow row = dtMergeAgent.Rows[i];
                             subscriber = row["subscriber"].ToString().Trim();
                             subscriberDb = row["subscriber_db"].ToString().Trim();
                             m_cUtility.WriteFile("Subscriber: " + subscriber.ToString() + ". Subscriber Database: " + subscriberDb.ToString());
