@@ -297,7 +297,6 @@ namespace SPCreateDB
 
         protected bool RemovePublicationArticles()
         {
-            bool bResponse = false;
             bool bGlobalResponse = true;
 
             try
@@ -314,7 +313,7 @@ namespace SPCreateDB
                             }
                             catch (System.Exception e)
                             {
-                                bGlobalResponse &= bResponse;
+                                bGlobalResponse = false;
                                 m_cUtility.WriteFile("Error removing Secure Perfect Global Database server publications. " + e.Message);
                             }
                         }
@@ -331,7 +330,6 @@ namespace SPCreateDB
 
         protected bool RemoveSubscriber()
         {
-            bool bResponse = false;
             bool bGlobalResponse = true;
             try
             {
@@ -345,7 +343,7 @@ namespace SPCreateDB
                         }
                         catch (System.Exception e)
                         {
-                            bGlobalResponse &= bResponse;
+                            bGlobalResponse = false;
                             m_cUtility.WriteFile("Error: Unable to remove Subscriber. " + rSub.Description + " ERROR: " + e.Message);
                         }
                     }
@@ -3277,7 +3275,7 @@ namespace SPCreateDB
 
         private void SynchronizeRegions()
         {
-            bool regionalChangeFail = false, bResponse = true;
+            bool bResponse = true;
             try
             {
                 string inst;
@@ -3317,9 +3315,8 @@ namespace SPCreateDB
                         }
                         else
                         {
-                            // ANDing with false clears bResponse, so one failed password change
-                            // fails the whole synchronize.
-                            bResponse &= regionalChangeFail;
+                            // One failed password change fails the whole synchronize.
+                            bResponse = false;
                         }
                     }
                 }
