@@ -2202,7 +2202,7 @@ namespace SPCreateDB
                 }
                 // Only for version "6.1": ClientTable's CurrentlyHostingRegionId default is
                 // replaced as well.
-                if (strDatabaseName.Equals("SecurePerfect") && m_cDatabase.Versions.Equals("6.1"))
+                if (strDatabaseName.Equals(SECUREPERFECT) && m_cDatabase.Versions.Equals("6.1"))
                 {
                     sql = "ALTER TABLE ClientTable DROP CONSTRAINT DF_ClientTable_CurrentlyHostingRegionId";
                     bResponse = ExecuteQuery(sql);
@@ -2303,7 +2303,7 @@ namespace SPCreateDB
                         }
                     }
                 }
-                if (strDatabaseName.Equals("SecurePerfect") && m_cDatabase.Versions.Equals("6.1"))
+                if (strDatabaseName.Equals(SECUREPERFECT) && m_cDatabase.Versions.Equals("6.1"))
                 {
                     sql = "ALTER TABLE ClientTable DROP CONSTRAINT DF_ClientTable_CurrentlyHostingRegionId";
                     bResponse = ExecuteQuery(sql);
