@@ -127,10 +127,16 @@ namespace SPCreateDB
 
         /// <summary>
         /// The events arrive on worker threads, and an error may be followed by more work on them, so the
-        /// process ends here rather than through the message loop.
+        /// worker waits here while the window's own thread ends the process: under Mono an exit from a worker
+        /// races the window's paints and the finalizing of its controls.
         /// </summary>
         private void EndJob(int nExitCode, string strResult)
         {
+            if (InvokeRequired)
+            {
+                Invoke(new MethodInvoker(delegate { EndJob(nExitCode, strResult); }));
+                return;
+            }
             m_bRunning = false;
             m_cUtility.WriteFile(strResult);
             Console.WriteLine(strResult);
